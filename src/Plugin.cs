@@ -143,6 +143,6 @@ namespace ValheimWirePatches
         /// <summary>
         /// Removes only the patches made under this plugin's Guid.
         /// </summary>
-        void OnDestroy() { _harmony?.UnpatchSelf(); }
+        void OnDestroy() { _harmony?.UnpatchAll(Guid); }
     }
 }
