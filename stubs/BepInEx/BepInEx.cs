@@ -132,9 +132,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var definition = new ConfigDefinition(section, key);
-            ConfigEntry<T> entry = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Definition.Equals(definition));
-            if (entry != null) return entry;
-            entry = new ConfigEntry<T>(this, definition, description, defaultValue);
+            var entry = new ConfigEntry<T>(this, definition, description, defaultValue);
             if (_stored.TryGetValue(definition, out string text)) entry.Text = text;
             _stored.Remove(definition);
             _entries.Add(entry);
