@@ -27,12 +27,12 @@ world.Load();
 Run(4f);
 Say("probes hang under " + world.Reflection.m_probe1.transform.parent.name);
 
-int clicks = world.Inventory.m_clicks;
-world.Inventory.OnTabCraftPressed();
-Say($"Craft tab pressed: {world.Inventory.m_clicks - clicks} click(s)");
-clicks = world.Inventory.m_clicks;
-world.Inventory.OnTabUpgradePressed();
-Say($"Upgrade tab pressed: {world.Inventory.m_clicks - clicks} click(s)");
+foreach (var (tab, press) in new (string, Action)[] { ("Craft", world.Inventory.OnTabCraftPressed), ("Upgrade", world.Inventory.OnTabUpgradePressed) })
+{
+    int clicks = world.Inventory.m_clicks;
+    press();
+    Say($"{tab} tab pressed: {world.Inventory.m_clicks - clicks} click(s)");
+}
 
 Say("teleporting far away to (1000, 0, 1000): " + world.Player.TeleportTo(new Vector3(1000f, 0f, 1000f), new Quaternion(), true));
 Run(2f);
