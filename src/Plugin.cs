@@ -131,12 +131,10 @@ namespace ValheimWirePatches
                 "ValheimPerformanceOptimizations.Patches.VPOReflectionRenderer");
         }
 
-        // Instance methods on the plugin so ReflectionSnapshots can use Invoke.
+        // Instance methods on the plugin so ReflectionSnapshots can use Invoke. Invoke looks
+        // methods up by name, so these names must match the strings passed to Invoke and
+        // CancelInvoke.
         internal void ReflectionGiveUp() { ReflectionSnapshots.GiveUp(); }
-        /// <summary>
-        /// Invoke looks methods up by name, so these names must match the strings passed to Invoke
-        /// and CancelInvoke.
-        /// </summary>
         internal void ReflectionTerrainTimeout() { ReflectionSnapshots.TerrainTimeout(); }
         internal void ReflectionFadeBack() { ReflectionSnapshots.RestoreFade(); }
 
